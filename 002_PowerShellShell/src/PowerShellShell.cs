@@ -1,0 +1,240 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Diagnostics;
+using System.Management.Automation;
+using System.Management.Automation.Runspaces;
+using System.Threading;
+using System.IO;
+
+namespace PowerShellShell
+{
+    class PowerShellShell
+    {
+        List<string> watchedPathList;
+        List<FileSystemWatcher> watchers;
+        Runspace globalRs;
+
+        String rootPath = "..";
+
+        public PowerShellShell()
+        {
+
+        }
+
+        public List<Collection<PSObject>> executeScripts(List<string> scripts)
+        {
+            List<Collection<PSObject>> result = new List<Collection<PSObject>>();
+
+            try
+            {
+                foreach (String script in scripts)
+                {
+                    Console.WriteLine(script);
+                    Pipeline pipeline = globalRs.CreatePipeline(script);
+                    Collection<PSObject> executionResult = pipeline.Invoke();
+                    result.Add(executionResult);
+                }
+            }
+            catch (Exception exception)
+            {
+                Console.Write(exception);
+            }
+            return result;
+        }
+
+        public void initialize()
+        {
+            watchedPathList = new List<string>();
+            watchedPathList.Add(@"scripts");
+
+            watchers = new List<FileSystemWatcher>();
+
+
+            foreach (String watchedPath in watchedPathList)
+            {
+                FileSystemWatcher watcher = new FileSystemWatcher();
+                watcher.Path = watchedPath;
+
+                watcher.Changed += new FileSystemEventHandler(watcher_Created);
+                watcher.EnableRaisingEvents = true;
+                watchers.Add(watcher);
+            }
+
+            FileSystemWatcher fswroot = new FileSystemWatcher();
+            fswroot.Path = "..";
+            fswroot.Filter = "*.ps1";
+            fswroot.Changed += new FileSystemEventHandler(watcher_Created);
+            fswroot.EnableRaisingEvents = true;
+            
+
+
+            RunspaceConfiguration runspaceConfiguration = RunspaceConfiguration.Create();
+            globalRs = RunspaceFactory.CreateRunspace(runspaceConfiguration);
+            globalRs.Open();
+
+            List<String> scripts = new List<String>();
+            scripts.Add("$rootPath = \""+rootPath+"\"");
+            scripts.Add(@"gci -re $rootPath -in *.ps1 | foreach-object {& $_.FullName}  ");
+            executeScripts(scripts);
+        }
+
+        public void run()
+        {
+            try
+            {
+                initialize();
+                while (true)
+                {
+                    Thread.Sleep(1000);
+                }
+            }
+            catch (Exception exception)
+            {
+                Console.WriteLine("Error processing script : " + exception.Message + " , " + exception.StackTrace);
+            }
+            finally
+            {
+                if (globalRs != null)
+                {
+                    globalRs.Close();
+                }
+            }
+        }
+
+        private void watcher_Created(object sender, FileSystemEventArgs e)
+        {
+            Console.WriteLine("watcher_created : " + e.FullPath + " , " + e.ChangeType );
+            if (e.ChangeType == WatcherChangeTypes.Changed)
+            {
+                if (!e.FullPath.EndsWith(".out"))
+                {
+                    if (e.FullPath.ToLower().EndsWith(".ps1"))
+                    {
+                        List<String> scripts = new List<String>();
+                        scripts.Add(@"& '.\" + e.FullPath.Replace("'", "''") + "'");
+                        executeScripts(scripts);
+                    }
+                    if (e.FullPath.ToLower().EndsWith(".plc"))
+                    {
+                        Console.WriteLine("file was created : " + e.FullPath);
+
+                        String[] scripts = System.IO.File.ReadAllLines(e.FullPath);
+                        System.IO.File.Delete(e.FullPath);
+                        List<String> scriptsAndOutputs = new List<String>();
+                        int rowNumber = 0;
+                        foreach (String script in scripts)
+                        {
+                            String outputScript = @"$result";
+                            scriptsAndOutputs.Add(outputScript + "=" + script);
+                            scriptsAndOutputs.Add(outputScript);
+                            rowNumber++;
+                        }
+
+                        List<Collection<PSObject>> executedscripts = executeScripts(scriptsAndOutputs);
+                        scriptsAndOutputs = new List<String>();
+                        int scriptIndex = 0;
+                        List<String> scriptOutputKeys = new List<String>();
+
+                        String type = null;
+
+                        
+                        foreach (Collection<PSObject> outputs in executedscripts)
+                        {
+                            
+                            if (outputs.Count > 0)
+                            {
+                                PSObject output = outputs[0];
+                                if (type == null)
+                                {
+                                    Console.WriteLine("pso : " + output);
+                                    Console.WriteLine("pso type : " + output.GetType());
+                                    type = output.BaseObject.GetType().ToString();
+                                }
+                                scriptIndex++;
+                                if (type == "System.String") { scriptOutputKeys.Add("System.String"); }
+                                else
+                                {
+                                    scriptsAndOutputs.Add(@"$fi = get-formatdata -typename " + output.BaseObject.GetType());
+                                    scriptsAndOutputs.Add(@"$fi.FormatViewDefinition[0].control.rows");
+                                    List<Collection<PSObject>> executedScripts2 = executeScripts(scriptsAndOutputs);
+
+                                    foreach (Collection<PSObject> outputs2 in executedScripts2)
+                                    {
+                                        if (outputs2.Count > 0)
+                                        {
+                                            TableControlRow tableControlRow = (TableControlRow)(outputs2[0].BaseObject);
+                                            foreach (TableControlColumn column in tableControlRow.Columns)
+                                            {
+                                                scriptOutputKeys.Add(column.DisplayEntry.ToString());
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+
+                        TextWriter textWriter = new StreamWriter(e.FullPath + ".out");
+
+                        textWriter.Write("^~^T,"+(scriptOutputKeys.Count+1)+",Row Number");
+                        foreach (String scriptOutputKey in scriptOutputKeys)
+                        {
+                            textWriter.Write("," + scriptOutputKey);
+                        }
+                        textWriter.WriteLine();
+
+                        List<Dictionary<String, String>> scriptOutputs = new List<Dictionary<string, string>>();
+
+                        foreach (Collection<PSObject> outputs in executedscripts)
+                        {
+                            if (outputs.Count > 0)
+                            {
+                                foreach (PSObject psObject in outputs)
+                                {
+                                    Dictionary<String, String> scriptOutput = new Dictionary<string, string>();
+                                    PSMemberInfoCollection<PSPropertyInfo> props = psObject.Properties;
+                                    foreach (PSPropertyInfo androidKeypair in props)
+                                    {
+                                        if (scriptOutputKeys.Contains(androidKeypair.Name))
+                                        {
+                                            scriptOutput.Add(androidKeypair.Name, androidKeypair.Value.ToString());
+                                        }
+                                    }
+                                    if (psObject.BaseObject.GetType().ToString() == "System.String")
+                                    {
+                                        scriptOutput.Add("System.String", psObject.ToString());
+                                    }
+                                    scriptOutputs.Add(scriptOutput);
+                                }
+                            }
+                        }
+
+                        int recursiveOutputKeyIndex = 0;
+                        foreach (Dictionary<String, String> scriptOutput in scriptOutputs)
+                        {
+                            textWriter.Write(@"{!indexed_" + type + @"}" + recursiveOutputKeyIndex + @"{!}");
+
+                            foreach (String key in scriptOutputKeys)
+                            {
+                                textWriter.Write("\t"); textWriter.Write(scriptOutput[key]);
+                            }
+
+                            textWriter.WriteLine();
+                            recursiveOutputKeyIndex++;
+                        }
+
+                        textWriter.Flush();
+                        textWriter.Close();
+                    }
+                }
+            }
+        }
+
+        static void Main(string[] args)
+        {
+            PowerShellShell powerShellShell = new PowerShellShell();
+            powerShellShell.run();
+        }
+    }
+}
