@@ -67,11 +67,12 @@ namespace PowerShellShell
             fswroot.Filter = "*.ps1";
             fswroot.Changed += new FileSystemEventHandler(watcher_Created);
             fswroot.EnableRaisingEvents = true;
+            watchers.Add(fswroot);
             
 
 
-            RunspaceConfiguration runspaceConfiguration = RunspaceConfiguration.Create();
-            globalRs = RunspaceFactory.CreateRunspace(runspaceConfiguration);
+            InitialSessionState initialSessionState = InitialSessionState.CreateDefault();
+            globalRs = RunspaceFactory.CreateRunspace(initialSessionState);
             globalRs.Open();
 
             List<String> scripts = new List<String>();
@@ -167,7 +168,7 @@ namespace PowerShellShell
                                             TableControlRow tableControlRow = (TableControlRow)(outputs2[0].BaseObject);
                                             foreach (TableControlColumn column in tableControlRow.Columns)
                                             {
-                                                scriptOutputKeys.Add(column.DisplayEntry.ToString());
+                                                scriptOutputKeys.Add(column.DisplayEntry.Value);
                                             }
                                         }
                                     }
