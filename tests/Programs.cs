@@ -20,7 +20,7 @@ namespace Tests
         public static readonly string PowerShellShell = Path.Combine(Root, "002_PowerShellShell", "bin", Configuration, "net10.0", "PowerShellShell.dll");
 
         /// <summary>
-        /// Starts file with arguments in workingDirectory; its stdout is gathered into output.
+        /// Starts file with arguments in workingDirectory; its stdout and stderr are gathered into output.
         /// </summary>
         public static Process Start(string file, string[] arguments, string workingDirectory, IDictionary<string, string> environment, StringBuilder output)
         {
