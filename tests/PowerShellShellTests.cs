@@ -70,8 +70,8 @@ namespace Tests
             Assert.Equal(expected, Read(path));
         }
 
-        /// <summary>Drops name.plc into scripts and returns its answer once written.</summary>
-        string Request(string name, string commands, int lines)
+        /// <summary>Drops name.plc into scripts and returns its path.</summary>
+        string Drop(string name, string commands)
         {
             string plc = Path.Combine(scripts, name + ".plc");
             // A new file gets its text in one write; File.WriteAllText truncates first, and the
@@ -80,6 +80,13 @@ namespace Tests
             {
                 stream.Write(Encoding.UTF8.GetBytes(commands + "\n"));
             }
+            return plc;
+        }
+
+        /// <summary>Drops name.plc into scripts and returns its answer once written.</summary>
+        string Request(string name, string commands, int lines)
+        {
+            string plc = Drop(name, commands);
             Programs.WaitFor(() => Read(plc + ".out") is string answer && answer.Split('\n').Length == lines + 1);
             Assert.False(File.Exists(plc));
             return Read(plc + ".out");
@@ -125,17 +132,41 @@ namespace Tests
             Start();
             AssertFileBecomes(Path.Combine(parent, "start.txt"), "started\n");
 
+            string names = Request("names", "Get-ChildItem -Name ..", 4);
             Assert.Equal(
                 "^~^T,2,Row Number,System.String\n" +
                 "{!indexed_System.String}0{!}\thost\n" +
                 "{!indexed_System.String}1{!}\tstart.ps1\n" +
                 "{!indexed_System.String}2{!}\tstart.txt\n",
-                Request("names", "Get-ChildItem -Name ..", 4));
+                names);
 
             Assert.Equal(
                 "^~^T,4,Row Number,LCID,Name,DisplayName\n" +
                 "{!indexed_System.Globalization.CultureInfo}0{!}\t127\t\tInvariant Language (Invariant Country)\n",
                 Request("culture", "[System.Globalization.CultureInfo]::InvariantCulture", 2));
+
+            // Columns of several lines are taken once each; a row without a column's value, or with
+            // a null one, leaves its cell empty.
+            Assert.Equal(
+                "^~^T,5,Row Number,LCID,Name,DisplayName,Value\n" +
+                "{!indexed_System.Globalization.CultureInfo}0{!}\t127\t\tInvariant Language (Invariant Country)\t\n" +
+                "{!indexed_System.Globalization.CultureInfo}1{!}\t\tx\t\t\n",
+                Request("mixed", "[System.Globalization.CultureInfo]::InvariantCulture\nSet-Variable x -Value $null -PassThru", 3));
+
+            // A view that is not a table gives no columns; a file's script properties are read.
+            string[] dateAndFolder = Request("folder", "Get-Date\nGet-Item ..", 3).Split('\n');
+            Assert.Equal("^~^T,7,Row Number,UnixMode,User,Group,'{0:d} {0:HH}:{0:mm}' -f $_.LastWriteTime,Size,NameString", dateAndFolder[0]);
+            Assert.Equal("{!indexed_System.DateTime}0{!}\t\t\t\t\t\t", dateAndFolder[1]);
+            Assert.StartsWith("{!indexed_System.DateTime}1{!}\td", dateAndFolder[2]);
+
+            // A second event for a request, its time set while another request runs, comes once the
+            // request is answered and deleted, and is passed over.
+            string slow = Drop("slow", "Start-Sleep 2");
+            Programs.WaitFor(() => !File.Exists(slow));
+            string touched = Drop("touched", "Get-ChildItem -Name ..");
+            File.SetLastWriteTimeUtc(touched, DateTime.UtcNow.AddMinutes(1));
+            Assert.Equal(names, Request("after", "Get-ChildItem -Name ..", 4));
+            Assert.Equal(names, Read(touched + ".out"));
         }
 
         [Fact]

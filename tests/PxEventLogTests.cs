@@ -24,6 +24,7 @@ namespace Tests
             {
                 WriteEntry("Many", n, n, 4, "App", 0, "20120101000000000", "Entry " + n);
             }
+            Directory.CreateDirectory(Path.Combine(store, "Empty"));
         }
 
         public void Dispose()
@@ -72,11 +73,11 @@ namespace Tests
             Assert.Equal(new[] { "1.0.0" }, Run("-v"));
 
             string[] lines = Run("-loglist");
-            Assert.Equal(4, lines.Length);
+            Assert.Equal(5, lines.Length);
             Assert.Equal("iPhone EventLog|Start", lines[0]);
             Assert.Contains("Demo|2", lines);
             Assert.Contains("Many|51", lines);
-            Assert.Equal("iPhone EventLog|End", lines[3]);
+            Assert.Equal("iPhone EventLog|End", lines[4]);
         }
 
         [Fact]
@@ -101,6 +102,7 @@ namespace Tests
             string fifty = "p|1|2 " + string.Join(",", Enumerable.Range(1, 50).Reverse());
             Assert.Equal(fifty, ListPage("-l", "Many", "-n", "0"));
             Assert.Equal(fifty, ListPage("-l", "Many", "-n", "51"));
+            Assert.Equal("p|1|0 ", ListPage("-l", "Empty", "-p", "2"));
         }
 
         [Fact]
@@ -129,6 +131,8 @@ namespace Tests
             string[] pastTheEnd = Run("-l", "Demo", "-r", "2");
             Assert.Contains("type|error", pastTheEnd);
             Assert.Contains("rec|0", pastTheEnd);
+
+            Assert.Equal(new[] { "iPhone EventLogDetails|Start", "iPhone EventLogDetails|End" }, Run("-l", "Empty", "-r", "-1"));
         }
 
         [Fact]
@@ -136,6 +140,7 @@ namespace Tests
         {
             Assert.Equal(new[] { "Missing parameter -l <log name>." }, Run("-n", "5"));
             Assert.Equal(new[] { "EventLog 'Nope' does not exist." }, Run("-l", "Nope"));
+            Assert.Equal(new[] { "EventLog 'Nope' does not exist." }, Run("-l", "Nope", "-r", "0"));
         }
     }
 }

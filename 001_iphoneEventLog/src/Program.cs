@@ -64,8 +64,9 @@ namespace iphoneEventLog
             }
 
             // -33 is the value pxArgGetInt returns when -r is absent or not an integer, so any
-            // parsed value, negative ones included, selects single-record mode.
-            if (recordWanted != -33)
+            // parsed value, negative ones included, selects single-record mode. A log that does
+            // not exist goes on to the check below, which reports it.
+            if (recordWanted != -33 && pxEventLogExists(logName))
             {
                 pxGetRecord(logName, recordWanted);
                 System.Environment.Exit(0);
@@ -106,7 +107,8 @@ namespace iphoneEventLog
             // Adds the partial last page, since the quotient above was already truncated.
             if (lastrecord % nRecords != 0) numpages = numpages + 1;
 
-            if (pageNo > numpages) pageNo = numpages;
+            // An empty log has no pages and stays on page 1, which lists nothing.
+            if (pageNo > numpages) pageNo = Math.Max(numpages, 1);
 
             // Pages count back from the newest entry, which is the highest index. With 120 entries
             // and 50 per page, page 2 starts at index 119 - 50 = 69.
@@ -299,10 +301,14 @@ namespace iphoneEventLog
             if (idx >= elog.Entries.Count)
                 idx = 0;
 
-            EventLogEntry entry;
-            entry = elog.Entries[idx];
+            // An empty log has no entry to show.
+            if (elog.Entries.Count > 0)
+            {
+                EventLogEntry entry;
+                entry = elog.Entries[idx];
 
-            System.Console.WriteLine(pxGetRecordDetails(elog.Entries[idx], idx));
+                System.Console.WriteLine(pxGetRecordDetails(elog.Entries[idx], idx));
+            }
 
             System.Console.WriteLine("iPhone EventLogDetails|End");
         }

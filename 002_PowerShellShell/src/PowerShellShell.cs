@@ -5,6 +5,7 @@ using System.Linq;
 using System.Diagnostics;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.IO;
 
@@ -23,6 +24,8 @@ namespace PowerShellShell
 
         }
 
+        // One pipeline at a time: the start-up run and both watchers share globalRs.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public List<Collection<PSObject>> executeScripts(List<string> scripts)
         {
             List<Collection<PSObject>> result = new List<Collection<PSObject>>();
@@ -121,7 +124,16 @@ namespace PowerShellShell
                     {
                         Console.WriteLine("file was created : " + e.FullPath);
 
-                        String[] scripts = System.IO.File.ReadAllLines(e.FullPath);
+                        String[] scripts;
+                        try
+                        {
+                            scripts = System.IO.File.ReadAllLines(e.FullPath);
+                        }
+                        catch (IOException)
+                        {
+                            // An event for a request answered and deleted already, or still locked by its writer, is passed over.
+                            return;
+                        }
                         System.IO.File.Delete(e.FullPath);
                         List<String> scriptsAndOutputs = new List<String>();
                         int rowNumber = 0;
@@ -157,13 +169,15 @@ namespace PowerShellShell
                                 if (type == "System.String") { scriptOutputKeys.Add("System.String"); }
                                 else
                                 {
+                                    scriptsAndOutputs.Clear();
                                     scriptsAndOutputs.Add(@"$fi = get-formatdata -typename " + output.BaseObject.GetType());
                                     scriptsAndOutputs.Add(@"$fi.FormatViewDefinition[0].control.rows");
                                     List<Collection<PSObject>> executedScripts2 = executeScripts(scriptsAndOutputs);
 
                                     foreach (Collection<PSObject> outputs2 in executedScripts2)
                                     {
-                                        if (outputs2.Count > 0)
+                                        // A view that is not a table has no rows.
+                                        if (outputs2.Count > 0 && outputs2[0] != null)
                                         {
                                             TableControlRow tableControlRow = (TableControlRow)(outputs2[0].BaseObject);
                                             foreach (TableControlColumn column in tableControlRow.Columns)
@@ -176,6 +190,9 @@ namespace PowerShellShell
                             }
                         }
 
+                        // Each line's results added their type's columns; each column is written once.
+                        scriptOutputKeys = scriptOutputKeys.Distinct().ToList();
+
                         TextWriter textWriter = new StreamWriter(e.FullPath + ".out");
 
                         textWriter.Write("^~^T,"+(scriptOutputKeys.Count+1)+",Row Number");
@@ -186,6 +203,8 @@ namespace PowerShellShell
                         textWriter.WriteLine();
 
                         List<Dictionary<String, String>> scriptOutputs = new List<Dictionary<string, string>>();
+                        // Script properties, such as a file's UnixMode, are read on this thread.
+                        Runspace.DefaultRunspace = globalRs;
 
                         foreach (Collection<PSObject> outputs in executedscripts)
                         {
@@ -199,7 +218,7 @@ namespace PowerShellShell
                                     {
                                         if (scriptOutputKeys.Contains(androidKeypair.Name))
                                         {
-                                            scriptOutput.Add(androidKeypair.Name, androidKeypair.Value.ToString());
+                                            scriptOutput.Add(androidKeypair.Name, androidKeypair.Value?.ToString());
                                         }
                                     }
                                     if (psObject.BaseObject.GetType().ToString() == "System.String")
@@ -218,7 +237,7 @@ namespace PowerShellShell
 
                             foreach (String key in scriptOutputKeys)
                             {
-                                textWriter.Write("\t"); textWriter.Write(scriptOutput[key]);
+                                textWriter.Write("\t"); textWriter.Write(scriptOutput.GetValueOrDefault(key));
                             }
 
                             textWriter.WriteLine();
