@@ -92,7 +92,7 @@ namespace iphoneEventLog
 
             int i = 1;
 
-            string stringOne = "";
+            string time = "";
             string dt;
 
             EventLog elog = new EventLog(logName, Environment.MachineName);
@@ -102,7 +102,6 @@ namespace iphoneEventLog
             // page. Example: 120 entries at 50 per page gives 2, plus 1 for the 20 left over, so 3
             // pages.
             double calcnrecs = lastrecord / nRecords;
-            double leftover = (int)lastrecord % (double)nRecords;
             int numpages = (int)Math.Ceiling(calcnrecs);
             // Adds the partial last page, since the quotient above was already truncated.
             if (lastrecord % nRecords != 0) numpages = numpages + 1;
@@ -112,14 +111,14 @@ namespace iphoneEventLog
 
             // Pages count back from the newest entry, which is the highest index. With 120 entries
             // and 50 per page, page 2 starts at index 119 - 50 = 69.
-            int tfwdOne = elog.Entries.Count - 1 - ((pageNo - 1) * nRecords);
+            int startIndex = elog.Entries.Count - 1 - ((pageNo - 1) * nRecords);
 
             System.Console.WriteLine("p|" + pageNo.ToString() + "|" + numpages.ToString());
 
             int eventId = 0;
             int recordNumber = 0;
 
-            for (int ievl = tfwdOne; ievl >= 0; ievl--)
+            for (int ievl = startIndex; ievl >= 0; ievl--)
             {
                 EventLogEntry entry = elog.Entries[ievl];
 
@@ -128,14 +127,14 @@ namespace iphoneEventLog
                 // date separator.
                 dt = dt.Replace('/', '-');
 
-                stringOne = entry.TimeGenerated.ToLongTimeString();
+                time = entry.TimeGenerated.ToLongTimeString();
 
                 eventId = pxGetEventID(entry.InstanceId);
                 // The index into Entries, not EventLogEntry.Index, is sent as the record number so
                 // that -r can hand it straight back to pxGetRecord.
                 recordNumber = ievl;
 
-                System.Console.WriteLine("el|" + entry.EntryType.ToString().ToLower() + "|" + dt + "|" + stringOne + "|" + entry.Source + "|" + eventId.ToString() + "|" + recordNumber.ToString());
+                System.Console.WriteLine("el|" + entry.EntryType.ToString().ToLower() + "|" + dt + "|" + time + "|" + entry.Source + "|" + eventId.ToString() + "|" + recordNumber.ToString());
                 // i starts at 1, so the loop stops after nRecords lines or when index 0 is
                 // reached, whichever comes first.
                 if (++i > nRecords)
@@ -195,8 +194,8 @@ namespace iphoneEventLog
             if (sInt == "")
                 return -33;
 
-            if (int.TryParse(sInt, out int convertedValue) == true)
-                return Convert.ToInt32(sInt);
+            if (int.TryParse(sInt, out int convertedValue))
+                return convertedValue;
             else
                 return -33;
         }
@@ -210,8 +209,8 @@ namespace iphoneEventLog
             if (sBool == "")
                 return false;
 
-            if (bool.TryParse(sBool, out boolVar) == true)
-                return Convert.ToBoolean(sBool);
+            if (bool.TryParse(sBool, out boolVar))
+                return boolVar;
             else
                 return false;
         }
@@ -255,7 +254,7 @@ namespace iphoneEventLog
         {
             int eventid;
 
-            eventid = eventid = pxGetEventID(e.InstanceId);
+            eventid = pxGetEventID(e.InstanceId);
 
             string sCategory = e.Category;
 
@@ -304,9 +303,6 @@ namespace iphoneEventLog
             // An empty log has no entry to show.
             if (elog.Entries.Count > 0)
             {
-                EventLogEntry entry;
-                entry = elog.Entries[idx];
-
                 System.Console.WriteLine(pxGetRecordDetails(elog.Entries[idx], idx));
             }
 
