@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Diagnostics;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using System.Runtime.CompilerServices;
@@ -60,15 +59,15 @@ namespace PowerShellShell
                 FileSystemWatcher watcher = new FileSystemWatcher();
                 watcher.Path = watchedPath;
 
-                watcher.Changed += new FileSystemEventHandler(watcher_Created);
+                watcher.Changed += new FileSystemEventHandler(watcher_Changed);
                 watcher.EnableRaisingEvents = true;
                 watchers.Add(watcher);
             }
 
             FileSystemWatcher fswroot = new FileSystemWatcher();
-            fswroot.Path = "..";
+            fswroot.Path = rootPath;
             fswroot.Filter = "*.ps1";
-            fswroot.Changed += new FileSystemEventHandler(watcher_Created);
+            fswroot.Changed += new FileSystemEventHandler(watcher_Changed);
             fswroot.EnableRaisingEvents = true;
             watchers.Add(fswroot);
             
@@ -107,7 +106,7 @@ namespace PowerShellShell
             }
         }
 
-        private void watcher_Created(object sender, FileSystemEventArgs e)
+        private void watcher_Changed(object sender, FileSystemEventArgs e)
         {
             Console.WriteLine("watcher_created : " + e.FullPath + " , " + e.ChangeType );
             if (e.ChangeType == WatcherChangeTypes.Changed)
@@ -136,18 +135,15 @@ namespace PowerShellShell
                         }
                         System.IO.File.Delete(e.FullPath);
                         List<String> scriptsAndOutputs = new List<String>();
-                        int rowNumber = 0;
                         foreach (String script in scripts)
                         {
                             String outputScript = @"$result";
                             scriptsAndOutputs.Add(outputScript + "=" + script);
                             scriptsAndOutputs.Add(outputScript);
-                            rowNumber++;
                         }
 
                         List<Collection<PSObject>> executedscripts = executeScripts(scriptsAndOutputs);
                         scriptsAndOutputs = new List<String>();
-                        int scriptIndex = 0;
                         List<String> scriptOutputKeys = new List<String>();
 
                         String type = null;
@@ -165,21 +161,20 @@ namespace PowerShellShell
                                     Console.WriteLine("pso type : " + output.GetType());
                                     type = output.BaseObject.GetType().ToString();
                                 }
-                                scriptIndex++;
                                 if (type == "System.String") { scriptOutputKeys.Add("System.String"); }
                                 else
                                 {
                                     scriptsAndOutputs.Clear();
                                     scriptsAndOutputs.Add(@"$fi = get-formatdata -typename " + output.BaseObject.GetType());
                                     scriptsAndOutputs.Add(@"$fi.FormatViewDefinition[0].control.rows");
-                                    List<Collection<PSObject>> executedScripts2 = executeScripts(scriptsAndOutputs);
+                                    List<Collection<PSObject>> formatResults = executeScripts(scriptsAndOutputs);
 
-                                    foreach (Collection<PSObject> outputs2 in executedScripts2)
+                                    foreach (Collection<PSObject> formatOutputs in formatResults)
                                     {
                                         // A view that is not a table has no rows.
-                                        if (outputs2.Count > 0 && outputs2[0] != null)
+                                        if (formatOutputs.Count > 0 && formatOutputs[0] != null)
                                         {
-                                            TableControlRow tableControlRow = (TableControlRow)(outputs2[0].BaseObject);
+                                            TableControlRow tableControlRow = (TableControlRow)(formatOutputs[0].BaseObject);
                                             foreach (TableControlColumn column in tableControlRow.Columns)
                                             {
                                                 scriptOutputKeys.Add(column.DisplayEntry.Value);
@@ -214,11 +209,11 @@ namespace PowerShellShell
                                 {
                                     Dictionary<String, String> scriptOutput = new Dictionary<string, string>();
                                     PSMemberInfoCollection<PSPropertyInfo> props = psObject.Properties;
-                                    foreach (PSPropertyInfo androidKeypair in props)
+                                    foreach (PSPropertyInfo property in props)
                                     {
-                                        if (scriptOutputKeys.Contains(androidKeypair.Name))
+                                        if (scriptOutputKeys.Contains(property.Name))
                                         {
-                                            scriptOutput.Add(androidKeypair.Name, androidKeypair.Value?.ToString());
+                                            scriptOutput.Add(property.Name, property.Value?.ToString());
                                         }
                                     }
                                     if (psObject.BaseObject.GetType().ToString() == "System.String")
@@ -230,10 +225,10 @@ namespace PowerShellShell
                             }
                         }
 
-                        int recursiveOutputKeyIndex = 0;
+                        int rowIndex = 0;
                         foreach (Dictionary<String, String> scriptOutput in scriptOutputs)
                         {
-                            textWriter.Write(@"{!indexed_" + type + @"}" + recursiveOutputKeyIndex + @"{!}");
+                            textWriter.Write(@"{!indexed_" + type + @"}" + rowIndex + @"{!}");
 
                             foreach (String key in scriptOutputKeys)
                             {
@@ -241,7 +236,7 @@ namespace PowerShellShell
                             }
 
                             textWriter.WriteLine();
-                            recursiveOutputKeyIndex++;
+                            rowIndex++;
                         }
 
                         textWriter.Flush();
