@@ -16,8 +16,8 @@ namespace Tests
         static readonly string Root = Path.GetFullPath(Path.Combine(BinDirectory, "..", "..", ".."));
         static readonly string Configuration = Path.GetFileName(BinDirectory);
 
-        public static readonly string PxEventLog = Path.Combine(Root, "001_iphoneEventLog", "bin", Configuration, "net48", "pxEventLog.exe");
-        public static readonly string PowerShellShell = Path.Combine(Root, "002_PowerShellShell", "bin", Configuration, "net10.0", "PowerShellShell.dll");
+        public static readonly string PxEventLog = Path.Combine(Root, "iphoneEventLog", "bin", Configuration, "net48", "pxEventLog.exe");
+        public static readonly string PowerShellShell = Path.Combine(Root, "PowerShellShell", "bin", Configuration, "net10.0", "PowerShellShell.dll");
 
         /// <summary>
         /// Starts file with arguments in workingDirectory; its stdout and stderr are gathered into output.
